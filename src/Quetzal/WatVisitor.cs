@@ -243,7 +243,7 @@ namespace Quetzal
         {
             // Labels are zero-padded to five digits (counter 3 gives "$00003") and stay unique
             // because the counter only grows.
-            return String.Format("${0:00000}", labelCounter++);
+            return string.Format("${0:00000}", labelCounter++);
         }
 
         public string Visit(Loop node)
@@ -369,10 +369,9 @@ namespace Quetzal
             StringBuilder sb = new StringBuilder();
             sb.Append(Visit((dynamic)node[0]));
 
+            // A single child is unary plus, which is just its operand.
             if (node.ChildrenLength() > 1)
-                sb.Append(Visit((dynamic)node[1]));
-
-            sb.Append("\t\ti32.add\n");
+                sb.Append(Visit((dynamic)node[1]) + "\t\ti32.add\n");
 
             return sb.ToString();
         }
@@ -380,6 +379,9 @@ namespace Quetzal
         public string Visit(Substraction node)
         {
             StringBuilder sb = new StringBuilder();
+            // A single child is unary minus: 0 - operand.
+            if (node.ChildrenLength() == 1)
+                sb.Append("\t\ti32.const 0\n");
             sb.Append(Visit((dynamic)node[0]));
 
             if (node.ChildrenLength() > 1)
