@@ -39,7 +39,8 @@ static class WindowsUpdates
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)] static extern int GetCurrentPackageFullName(ref int length, StringBuilder fullName);
     const string PackageName = "SyriRex.Quetzal", Publisher = "CN=SyriRex Quetzal", PublisherId = "dyvk8hvrr2q02";
-    static readonly Uri Feed = new Uri("https://quetzal.updates.example/download/quetzal.appinstaller");
+    // QUETZAL_UPDATE_FEED, when set, points the feed at another address, such as a local server.
+    static readonly Uri Feed = new Uri(Environment.GetEnvironmentVariable("QUETZAL_UPDATE_FEED") ?? "https://quetzal.updates.example/download/quetzal.appinstaller");
     static readonly XNamespace InstallerNamespace = "http://schemas.microsoft.com/appx/appinstaller/2021";
     static readonly HttpClient Client = CreateClient();
     static HttpClient CreateClient()
