@@ -14,11 +14,11 @@ test: build build/wabt/node_modules/wabt
 
 # Starts the window under Xvfb with the stand-ins: the workspace site and update feed from stubs/.
 window: build
-	python3 -m http.server 8765 --bind 127.0.0.1 --directory stubs/workspace & \
-	python3 -m http.server 8766 --bind 127.0.0.1 --directory stubs/feed & \
+	python3 -m http.server 8765 --bind 127.0.0.1 --directory stubs/workspace & site=$$!; \
+	python3 -m http.server 8766 --bind 127.0.0.1 --directory stubs/feed & feed=$$!; \
 	cd src/bin/Debug/net48 && PATH="$(CURDIR)/stubs:$$PATH" WEBVIEW2_STANDIN_SERVER=http://127.0.0.1:8765/ \
 		QUETZAL_UPDATE_FEED=http://127.0.0.1:8766/quetzal.appinstaller xvfb-run -a mono QuetzalWindow.exe; \
-	kill %1 %2
+	kill $$site $$feed
 
 build/wabt/node_modules/wabt:
 	npm install --prefix build/wabt wabt@1.0.39
