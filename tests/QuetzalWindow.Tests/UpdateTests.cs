@@ -12,17 +12,12 @@ namespace QuetzalDesktop.Tests
     /// </summary>
     static class Feed
     {
-        static string Folder;
-        static Server server;
-        internal static Uri Address;
+        static readonly string Folder = WindowRun.TempFolder();
+        static Server server = new Server(Folder);
 
-        internal static void Start()
+        static Feed()
         {
-            if (server != null) return;
-            Folder = WindowRun.TempFolder();
-            server = new Server(Folder);
-            Address = new Uri(server.Address, "quetzal.appinstaller");
-            Environment.SetEnvironmentVariable("QUETZAL_UPDATE_FEED", Address.AbsoluteUri);
+            Environment.SetEnvironmentVariable("QUETZAL_UPDATE_FEED", new Uri(server.Address, "quetzal.appinstaller").AbsoluteUri);
         }
 
         /// <summary>
@@ -55,7 +50,6 @@ namespace QuetzalDesktop.Tests
         static WindowRun Open(string packageFullName)
         {
             Environment.SetEnvironmentVariable("QUETZAL_PACKAGE_FULL_NAME", packageFullName);
-            Feed.Start();
             var run = new WindowRun(Server.Workspace);
             run.UntilShown("/app");
             return run;
@@ -138,7 +132,6 @@ namespace QuetzalDesktop.Tests
         [InlineData("<AppInstaller", "<!DOCTYPE AppInstaller [ <!ENTITY e \"x\"> ]><AppInstaller")]
         public void ParseRejectsAFeedThatBreaksARule(string rule, string broken)
         {
-            Feed.Start();
             string feed = Feed.Text();
             Assert.Contains(rule, feed);
             Assert.Equal(new Version(1, 3, 0, 0), WindowsUpdates.Parse(Encoding.UTF8.GetBytes(feed)).Version);

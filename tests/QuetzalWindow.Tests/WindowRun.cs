@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -16,9 +17,9 @@ using Xunit;
 namespace QuetzalDesktop.Tests
 {
     /// <summary>
-    /// Starts the program's Main on its own STA thread, as a user's start would, and drives the
-    /// window it opens; the stand-in WebView2 plays the page's part. Each run gets its own profile
-    /// folder and opened-links log.
+    /// Starts the program's Main, as a user's start would, on the STA thread all runs share, and
+    /// drives the window it opens; the stand-in WebView2 plays the page's part. Each run gets its
+    /// own profile folder and opened-links log.
     /// </summary>
     sealed class WindowRun : IDisposable
     {
@@ -27,13 +28,12 @@ namespace QuetzalDesktop.Tests
         static readonly AutoResetEvent start = new AutoResetEvent(false);
         static readonly AutoResetEvent ended = new AutoResetEvent(false);
         internal readonly QuetzalWindow Window;
-        internal readonly string Profile;
         internal readonly string OpenedLog;
 
         static WindowRun()
         {
             // The update feed address is read once, before the first window asks for it.
-            Feed.Start();
+            RuntimeHelpers.RunClassConstructor(typeof(Feed).TypeHandle);
             // Every run's Main goes on one STA thread, as WinForms under Mono keeps its
             // synchronization context on the first thread that uses it.
             var thread = new Thread(() =>
@@ -58,9 +58,9 @@ namespace QuetzalDesktop.Tests
 
         internal WindowRun(Uri site, string profile = null)
         {
-            Profile = profile ?? TempFolder();
-            OpenedLog = Path.Combine(Profile, "opened.txt");
-            Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", Profile);
+            profile = profile ?? TempFolder();
+            OpenedLog = Path.Combine(profile, "opened.txt");
+            Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", profile);
             Environment.SetEnvironmentVariable("QUETZAL_OPENED_LOG", OpenedLog);
             Environment.SetEnvironmentVariable("WEBVIEW2_STANDIN_SERVER", (site ?? Server.Unused()).AbsoluteUri);
             start.Set();
