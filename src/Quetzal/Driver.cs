@@ -102,7 +102,8 @@ namespace Quetzal
             }
             catch (Exception e) {
                 // Only these three exceptions count as user errors: they print just the message
-                // and exit with 1. Any other exception prints the message and the full exception.
+                // and exit with 1. Any other exception prints the message and the full exception, and
+                // exits with 1 as well.
                 if (e is FileNotFoundException || e is SyntaxError || e is SemanticError)
                 {
                     Console.Error.WriteLine (e.Message);
@@ -115,6 +116,7 @@ namespace Quetzal
                     Console.WriteLine("error fuera de nuestro control");
                     Console.WriteLine(e.Message);
                     Console.WriteLine(e);
+                    Environment.Exit (1);
                 }
             }
 

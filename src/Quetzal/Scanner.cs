@@ -28,8 +28,8 @@ namespace Quetzal
             // Tab comes before WhiteSpace, so tabs reach FindToken and become TAB tokens. A \r is
             // matched by WhiteSpace and dropped, so CRLF input counts lines by \n alone.
             foreach(Match m in regex.Matches(input)){
-                // The Comment pattern consumes its trailing \n, so it ends a line just as Newline
-                // does.
+                // The Comment pattern consumes its trailing \n (a comment on the last line may have
+                // none), so it ends a line just as Newline does.
                 if (m.Groups["Newline"].Success || m.Groups["Comment"].Success)
                 {
                     lineNumber++;
@@ -81,7 +81,7 @@ namespace Quetzal
         static Scanner()
         {
             regex = new Regex(@"  # spaces and comments
-                (?<Comment>         \/\/.*\n             )
+                (?<Comment>         \/\/.*\n?            )
               | (?<CommentML>       \/\*[\s\S]*?\*\/     )
               | (?<Newline>         \n                   )
               | (?<Tab>             \t                   )
@@ -103,8 +103,8 @@ namespace Quetzal
               | (?<Else>            else\b               )
               | (?<Not>             not\b                )
 
-                # int before the - operator
-              | (?<Integer>         [-]?[\d]+\b          )
+                # int before the - operator; a - after an operand (not a keyword) is the operator
+              | (?<Integer>         ((?<![\w)](?<!\b(return|and|or|not))\s*)[-])?[\d]+\b )
              
                 # characters for operators
               | (?<Equal>           [=][=]               )

@@ -107,6 +107,16 @@ main() {
             Assert.Contains("missing.q", result.error);
         }
 
+        [Fact]
+        public void InternalErrorExitsWithOne()
+        {
+            string source = Source("main() {}");
+            Directory.CreateDirectory(Path.ChangeExtension(source, ".wat"));
+            var result = Compile(source);
+            Assert.Equal(1, result.code);
+            Assert.Contains("error fuera de nuestro control", result.output);
+        }
+
         [Theory]
         [InlineData("main() {\n  x = 1\n}", "Unexpected CURLY_R '}' at row 2, column 1")]
         [InlineData("main() { $ }", "Unexpected ILLEGAL_CHAR '$' at row 0, column 10")]

@@ -32,6 +32,7 @@ namespace Quetzal.Tests
         [InlineData("x = a != b < c + d * -e;", "NotEqual(Identifier a, Less(Identifier b, Plus(Identifier c, Multiplication(Identifier d, Substraction(Identifier e)))))")]
         [InlineData("x = a - b - c % d / e;", "Substraction(Substraction(Identifier a, Identifier b), Division(Remainder(Identifier c, Identifier d), Identifier e))")]
         [InlineData("x = (a + b) * f(c, 'x', \"s\", true) >= - + 1;", "GreatEqual(Multiplication(Plus(Identifier a, Identifier b), ExprFunCall(ExpressionList(Identifier c, Char 'x', String \"s\", True true))), Substraction(Plus(Integer 1)))")]
+        [InlineData("x = a-1 - (b) -2 + -3 and -4;", "And(Plus(Substraction(Substraction(Substraction(Identifier a, Integer 1), Identifier b), Integer 2), Integer -3), Integer -4)")]
         public void ExpressionsFollowPrecedenceAndAssociativity(string statement, string expected)
         {
             Assert.Equal("StmtList(Assign(Identifier x, " + expected + "))", Body(statement));
@@ -50,7 +51,7 @@ namespace Quetzal.Tests
         [Fact]
         public void DefinitionsStatementsAndArrayLiteralsBuildTheirShapes()
         {
-            Node program = Parse("var a, b;\nf(p, q) { var x; var y, z; loop { ; g(); } }\nmain() { a = {1, {2}}; b = {}; }");
+            Node program = Parse("var a, b;\nf(p, q) { var x; var y, z; loop { ; g(); } }\nmain() { a = {1, {2}}; b = {}; } // no newline");
             Assert.Equal("Program(DefList(IdentifierList(Identifier a, Identifier b), " +
                 "FunDef(ParamList(IdentifierList(Identifier p, Identifier q)), " +
                 "VarDefList(IdentifierList(Identifier x), IdentifierList(Identifier y, Identifier z)), " +
