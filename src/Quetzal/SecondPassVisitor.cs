@@ -89,14 +89,10 @@ namespace Quetzal {
 
         #region Statements
         public void Visit(Dec node) {
-            var varName = node[0].AnchorToken.Lexeme;
-
             Visit((dynamic) node[0]);
         }
 
         public void Visit(Inc node) {
-            var varName = node[0].AnchorToken.Lexeme;
-
             Visit((dynamic) node[0]);
         }
 

@@ -53,7 +53,7 @@ namespace Quetzal
 
             foreach (string id in VGST)
             {
-                sb.Append(($"\t(global ${id} (mut i32) (i32.const 0))\n"));
+                sb.Append($"\t(global ${id} (mut i32) (i32.const 0))\n");
             }
 
             return sb.ToString();
